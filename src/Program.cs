@@ -1,0 +1,14 @@
+using Microsoft.AspNetCore.Hosting;
+using System.IO;
+
+public class Program
+{
+    public static void Main(string[] args)
+    {
+        var host = new WebHostBuilder().UseKestrel().UseContentRoot(Directory.GetCurrentDirectory()).UseStartup<Startup>().UseKestrel(o =>
+        {
+            o.Listen(System.Net.IPAddress.IPv6Any, 5000);
+        }).Build();
+        host.Run();
+    }
+}
