@@ -187,7 +187,7 @@ public class CodeCreate
                     {
                         tbdesc += val + " ";
                     }
-                    tbdesc.Trim();
+                    tbdesc = tbdesc.Trim();
                 }
             }
             else

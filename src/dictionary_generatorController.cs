@@ -188,7 +188,7 @@ public class dictionary_generatorController : Controller
                     {
                         tbdesc += val + " ";
                     }
-                    tbdesc.Trim();
+                    tbdesc = tbdesc.Trim();
                 }
                 if (!string.IsNullOrEmpty(tbname))
                 {
