@@ -130,7 +130,7 @@ public class CodeCreate
             case "varchar":
             case "nvarchar":
             case "char":
-            case "ncahr":
+            case "nchar":
                 cType = "string";
                 break;
             case "int":

@@ -19,6 +19,18 @@ public class DictionaryTests
         Assert.Contains("|amount|decimal|10,2|||金额|", markdown);
     }
 
+    [Fact]
+    public void MssqlReadsTheSchema()
+    {
+        var result = Site.Post("/dictionary_generator/mssql?" + Site.Local, "");
+        Assert.True((bool)result["success"], (string)result["data"]);
+        string markdown = Site.Decode((string)result["data"]);
+        Assert.Contains("### `customer`", markdown);
+        Assert.Contains("|name|varchar|50|是|||", markdown);
+        Assert.Contains("### `orders`", markdown);
+        Assert.Contains("|order_no|char|16|是|||", markdown);
+    }
+
     [Theory]
     [InlineData("mysql", "DataSource")]
     [InlineData("mysql", "UserID")]
