@@ -7,7 +7,8 @@ using Wlniao;
 
 public class CodeCreate
 {
-    public static string _basename = "";
+    [System.ThreadStatic]
+    public static string _basename;
 
     /// <summary>
     /// MSSQL数据库连接拼装
@@ -29,7 +30,7 @@ public class CodeCreate
     }
 
     /// <summary>
-    /// 字段查询sql语句
+    /// 字段查询sql语句（库名以参数@schema传入）
     /// </summary>
     public static string sqlStr
     {
@@ -42,8 +43,8 @@ public class CodeCreate
                         CASE C.IS_NULLABLE WHEN 'YES' THEN '' ELSE '是' END AS '非空',
                         CASE K.CONSTRAINT_NAME WHEN 'PRIMARY' THEN '是' ELSE '' END AS 'PK',
                         C.COLUMN_COMMENT AS '字段说明' from INFORMATION_SCHEMA.`COLUMNS` AS C
-                        LEFT JOIN INFORMATION_SCHEMA.`KEY_COLUMN_USAGE` AS K ON C.COLUMN_NAME=K.COLUMN_NAME AND C.TABLE_NAME=K.TABLE_NAME AND C.TABLE_SCHEMA=K.TABLE_SCHEMA
-                        WHERE LOWER(C.TABLE_NAME) != '__efmigrationshistory' AND LOWER(C.TABLE_SCHEMA)='" + _basename + "'"+@"
+                        LEFT JOIN INFORMATION_SCHEMA.`KEY_COLUMN_USAGE` AS K ON C.COLUMN_NAME=K.COLUMN_NAME AND C.TABLE_NAME=K.TABLE_NAME AND C.TABLE_SCHEMA=K.TABLE_SCHEMA AND K.CONSTRAINT_NAME='PRIMARY'
+                        WHERE LOWER(C.TABLE_NAME) != '__efmigrationshistory' AND LOWER(C.TABLE_SCHEMA)=LOWER(@schema)
                         ORDER BY C.TABLE_NAME,C.IS_NULLABLE;";
         }
     }
@@ -114,6 +115,7 @@ public class CodeCreate
             catch (System.Exception)
             {
                 conn.Close();
+                throw;
             }
         }
         return dt;
@@ -192,7 +194,7 @@ public class CodeCreate
             }
             else
             {
-                if (tds[1] != "字段名" && tds[1] != "-")
+                if (tds.Length > 6 && tds[1] != "字段名" && tds[1] != "-")
                 {
                     tr["TABLE_NAME"] = tbname;
                     tr["TABLE_DESC"] = tbdesc;

@@ -59,8 +59,8 @@ public class dictionary_generatorController : Controller
                         CASE C.IS_NULLABLE WHEN 'YES' THEN '' ELSE '1' END AS '非空',
                         CASE K.CONSTRAINT_NAME WHEN 'PRIMARY' THEN '1' ELSE '' END AS 'PK',
                         C.COLUMN_COMMENT AS '字段说明' from INFORMATION_SCHEMA.`COLUMNS` AS C
-                        LEFT JOIN INFORMATION_SCHEMA.`KEY_COLUMN_USAGE` AS K ON C.COLUMN_NAME=K.COLUMN_NAME AND C.TABLE_NAME=K.TABLE_NAME AND C.TABLE_SCHEMA=K.TABLE_SCHEMA
-                        WHERE LOWER(C.TABLE_NAME) != '__efmigrationshistory' AND LOWER(C.TABLE_SCHEMA)=@schema
+                        LEFT JOIN INFORMATION_SCHEMA.`KEY_COLUMN_USAGE` AS K ON C.COLUMN_NAME=K.COLUMN_NAME AND C.TABLE_NAME=K.TABLE_NAME AND C.TABLE_SCHEMA=K.TABLE_SCHEMA AND K.CONSTRAINT_NAME='PRIMARY'
+                        WHERE LOWER(C.TABLE_NAME) != '__efmigrationshistory' AND LOWER(C.TABLE_SCHEMA)=LOWER(@schema)
                         ORDER BY C.TABLE_NAME,C.IS_NULLABLE;";
             using (var conn = new MySqlConnection(connStr))
             {
@@ -124,14 +124,16 @@ public class dictionary_generatorController : Controller
                         C.DATA_TYPE  AS '数据类型',
                         C.CHARACTER_MAXIMUM_LENGTH AS '长度',
                         CASE C.IS_NULLABLE WHEN 'YES' THEN '' ELSE '1' END AS '非空',
-                        CASE K.CONSTRAINT_NAME WHEN 'PRIMARY' THEN '1' ELSE '' END AS 'PK',
+                        CASE WHEN K.CONSTRAINT_NAME IS NULL THEN '' ELSE '1' END AS 'PK',
                         C.COLUMN_DEFAULT AS '字段说明'
                         from INFORMATION_SCHEMA.COLUMNS AS C
                         LEFT JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE AS K 
                         ON C.COLUMN_NAME=K.COLUMN_NAME AND
                         C.TABLE_NAME=K.TABLE_NAME AND
-                        C.TABLE_SCHEMA=K.TABLE_SCHEMA
-                        WHERE LOWER(C.TABLE_NAME) != '__efmigrationshistory' AND LOWER(C.TABLE_CATALOG)=@catalog
+                        C.TABLE_SCHEMA=K.TABLE_SCHEMA AND
+                        K.CONSTRAINT_NAME IN (SELECT T.CONSTRAINT_NAME FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS T
+                        WHERE T.TABLE_NAME=K.TABLE_NAME AND T.TABLE_SCHEMA=K.TABLE_SCHEMA AND T.CONSTRAINT_TYPE='PRIMARY KEY')
+                        WHERE LOWER(C.TABLE_NAME) != '__efmigrationshistory' AND LOWER(C.TABLE_CATALOG)=LOWER(@catalog)
                         ORDER BY C.TABLE_NAME,C.IS_NULLABLE;";
             using (var conn = new SqlConnection(connStr))
             {
@@ -200,9 +202,9 @@ public class dictionary_generatorController : Controller
             }
             else
             {
-                if (tds[1] != "字段名" && tds[1] != "-")
+                if (tds.Length > 6 && tds[1] != "字段名" && tds[1] != "-")
                 {
-                    fieldHashtable.Add(tds[1], tds[6]);
+                    fieldHashtable[tds[1]] = tds[6];
                 }
             }
         }
@@ -318,14 +320,14 @@ public class dictionary_generatorController : Controller
                 byte[] bytes = new byte[(int)stream.Length];
                 stream.Read(bytes, 0, (int)stream.Length);
                 result = System.Text.Encoding.UTF8.GetString(bytes);
-                string[] arrStr = result.Split("\r\n");
+                string[] arrStr = result.SplitBy("\r", "\n");
                 string tableName = "";
                 string description = "";
                 foreach (string str in arrStr)
                 {
                     if (tableName == "" && str.Contains("class"))
                     {
-                        tableName = str.Substring(str.LastIndexOf("class") + 5).Trim().ToUpper();
+                        tableName = str.Substring(str.LastIndexOf("class") + 5).Split(':')[0].Trim().ToUpper();
                         data.Add(tableName, dic);
                     }
                     else
@@ -343,7 +345,7 @@ public class dictionary_generatorController : Controller
                                     fieldComment += val + " ";
                                 }
                             }
-                            dic.Add("__tablename", fieldComment.Trim());
+                            dic.TryAdd("__tablename", fieldComment.Trim());
                         }
                         //识别字段备注
                         if (!string.IsNullOrEmpty(tableName))
@@ -366,7 +368,7 @@ public class dictionary_generatorController : Controller
                             {
                                 if (!temp.Contains("("))
                                 {
-                                    dic.Add(arrStr2[2], description.Trim());
+                                    dic.Add(arrStr2.TakeWhile(word => !word.StartsWith("{") && !word.StartsWith("=")).Last(), description.Trim());
                                     description = "";
                                 }
                             }

@@ -28,7 +28,7 @@ public class DictionaryTests
         Assert.Contains("### `customer`", markdown);
         Assert.Contains("|name|varchar|50|是|||", markdown);
         Assert.Contains("### `orders`", markdown);
-        Assert.Contains("|order_no|char|16|是|||", markdown);
+        Assert.Contains("|order_no|char|16|是|是||", markdown);
     }
 
     [Theory]
@@ -44,11 +44,13 @@ public class DictionaryTests
         Assert.Equal("请填写" + field, (string)result["data"]);
     }
 
-    [Fact]
-    public void MarkdownWithEntityFileIsRegenerated()
+    [Theory]
+    [InlineData("using System;\r\n/// <summary>\r\n/// 客户信息\r\n/// </summary>\r\npublic class customer\r\n{\r\n"
+        + "    /// <summary>\r\n    /// 客户名称\r\n    /// </summary>\r\n    public string name { get; set; }\r\n}\r\n")]
+    [InlineData("/// <summary>\n/// 客户信息\n/// 含联系人\n/// </summary>\npublic class customer : Entity\n{\n"
+        + "    /// <summary>\n    /// 客户名称\n    /// </summary>\n    public virtual string name { get; set; }\n}\n")]
+    public void MarkdownWithEntityFileIsRegenerated(string entity)
     {
-        string entity = "using System;\r\n/// <summary>\r\n/// 客户信息\r\n/// </summary>\r\npublic class customer\r\n{\r\n"
-            + "    /// <summary>\r\n    /// 客户名称\r\n    /// </summary>\r\n    public string name { get; set; }\r\n}\r\n";
         var result = Site.Post("/dictionary_generator/mssql?DataSource=nowhere&InitialCatalog=x&UserID=x&Password=x", Markdown, "customer.cs", entity);
         string markdown = Site.Decode((string)result["data"]);
         Assert.StartsWith("### `customer` 客户信息\n", markdown.Replace("\r", ""));
@@ -59,7 +61,7 @@ public class DictionaryTests
     [Fact]
     public void DownSavesDescriptionsThatFillMarkdown()
     {
-        var saved = Site.Post("/dictionary_generator/down", Markdown.Replace("` ", "` 客户").Replace("|是|||", "|是||客户名称|"));
+        var saved = Site.Post("/dictionary_generator/down", Markdown.Replace("` ", "` 客户").Replace("|是|||", "|是||客户名称|") + "|id|int|11|是|是||\r\n");
         Assert.Equal("DatabaseDictionary.json", (string)saved["name"]);
         string json = Site.Decode(((string)saved["data"]).Substring("data:application/json;base64,".Length));
         var customer = JObject.Parse(json)["CUSTOMER"];

@@ -31,6 +31,8 @@ CREATE OR REPLACE TEMP VIEW columns AS SELECT table_catalog::text, table_schema:
   FROM information_schema.columns WHERE table_schema = 'public';
 CREATE OR REPLACE TEMP VIEW key_column_usage AS SELECT table_catalog::text, table_schema::text, table_name::text,
   column_name::text, constraint_name::text FROM information_schema.key_column_usage WHERE table_schema = 'public';
+CREATE OR REPLACE TEMP VIEW table_constraints AS SELECT table_schema::text, table_name::text, constraint_name::text,
+  constraint_type::text FROM information_schema.table_constraints WHERE table_schema = 'public';
 CREATE OR REPLACE TEMP VIEW sysobjects AS SELECT table_name::text AS name, 'u'::text AS xtype
   FROM information_schema.tables WHERE table_schema = 'public' AND table_type = 'BASE TABLE';
 CREATE OR REPLACE TEMP VIEW sysdatabases AS SELECT datname::text AS name,
