@@ -72,7 +72,7 @@ public class dictionary_generatorController : Controller
                     adapter.Fill(body);
                 }
                 conn.Close();
-            };
+            }
         }
         else
         {
@@ -145,7 +145,7 @@ public class dictionary_generatorController : Controller
                     adapter.Fill(body);
                 }
                 conn.Close();
-            };
+            }
         }
         else
         {
@@ -357,7 +357,7 @@ public class dictionary_generatorController : Controller
                                 string fieldComment = "";
                                 if (arrStr2.Length > 0)
                                 {
-                                    foreach (string val in arrStr2.Take(arrStr2.Length))
+                                    foreach (string val in arrStr2)
                                     {
                                         fieldComment += val + " ";
                                     }
