@@ -54,7 +54,7 @@ public class CodeCreate
     /// </summary>
     public static List<string> DatabaseInit()
     {
-        List<string> dBtables = new List<string>();
+        List<string> databases = new List<string>();
         using (SqlConnection conn = new SqlConnection(connStr))
         {
             conn.Open();
@@ -63,11 +63,11 @@ public class CodeCreate
             SqlDataReader reader = cmd.ExecuteReader();
             while (reader.Read())
             {
-                dBtables.Add(reader["name"].ToString());
+                databases.Add(reader["name"].ToString());
             }
             reader.Close();
         }
-        return dBtables;
+        return databases;
     }
 
     /// <summary>

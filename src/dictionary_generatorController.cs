@@ -213,13 +213,13 @@ public class dictionary_generatorController : Controller
             data.Add(tbname, fieldHashtable);
         }
 
-        string hashtable = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(data)));
-        return Json(new FileResponse<bool, string, string>(true, "DatabaseDictionary.json", "data:application/json;base64," + hashtable));
+        string base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(data)));
+        return Json(new FileResponse<bool, string, string>(true, "DatabaseDictionary.json", "data:application/json;base64," + base64));
     }
 
     private string Generator(DataTable dt, Dictionary<string, string> dic)
     {
-        Dictionary<string, Dictionary<string, string>> customer = null;
+        Dictionary<string, Dictionary<string, string>> customDescriptions = null;
         if (Request.Form != null && Request.Form.Files != null &&
              Request.Form.Files.Count > 0)
         {
@@ -229,7 +229,7 @@ public class dictionary_generatorController : Controller
             {
                 if (IFile.FileName.ToLower().EndsWith(".json"))
                 {
-                    customer = GetJsonString2Dic(IFile);
+                    customDescriptions = GetJsonString2Dic(IFile);
                     break;
                 }
                 else
@@ -240,7 +240,7 @@ public class dictionary_generatorController : Controller
             }
             if (hascs)
             {
-                customer = GetCsString2Dic(csIFiles);
+                customDescriptions = GetCsString2Dic(csIFiles);
             }
         }
 
@@ -253,7 +253,7 @@ public class dictionary_generatorController : Controller
             currtbname = dr["TABLE_NAME"].ToString();
             if (!dic.ContainsKey(currtbname))
             {
-                cusDics = customer != null && customer.ContainsKey(currtbname.ToUpper()) ? customer[currtbname.ToUpper()] : null;
+                cusDics = customDescriptions != null && customDescriptions.ContainsKey(currtbname.ToUpper()) ? customDescriptions[currtbname.ToUpper()] : null;
                 String tableName = "";
                 if (cusDics != null && cusDics.ContainsKey("__tablename"))
                 {
@@ -269,17 +269,17 @@ public class dictionary_generatorController : Controller
                 body.AppendLine("|-|-|-|-|-|-|");
                 dic.Add(currtbname, "");
             }
-            var i1 = dr[1].ToString();
-            var i2 = dr[2].ToString();
-            var i3 = dr[3].ToString();
-            var i4 = dr[4].ToString() == "1" || dr[4].ToString() == "是" ? "是" : "";
-            var i5 = dr[5].ToString() == "1" || dr[5].ToString() == "是" ? "是" : "";
-            var i6 = dr[6].ToString();
-            if (cusDics != null && cusDics.ContainsKey(i1) && !string.IsNullOrEmpty(cusDics[i1]))
+            var fieldName = dr[1].ToString();
+            var dataType = dr[2].ToString();
+            var length = dr[3].ToString();
+            var notNull = dr[4].ToString() == "1" || dr[4].ToString() == "是" ? "是" : "";
+            var primaryKey = dr[5].ToString() == "1" || dr[5].ToString() == "是" ? "是" : "";
+            var description = dr[6].ToString();
+            if (cusDics != null && cusDics.ContainsKey(fieldName) && !string.IsNullOrEmpty(cusDics[fieldName]))
             {
-                i6 = cusDics[i1];
+                description = cusDics[fieldName];
             }
-            body.AppendLine("|" + i1 + "|" + i2 + "|" + i3 + "|" + i4 + "|" + i5 + "|" + i6 + "|");
+            body.AppendLine("|" + fieldName + "|" + dataType + "|" + length + "|" + notNull + "|" + primaryKey + "|" + description + "|");
         }
 
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(body.ToString()));
